@@ -319,6 +319,7 @@ namespace ImmersivePlanetIntro
                 catch { }
                 _card.Dispose();
                 _card = null;
+                if (Plugin.LogActivity.Value) Plugin.Log.LogInfo("[ImmersivePlanetIntro] Released the Immersive planet card on the base game HUD.");
             }
             // Order: the stock card is restored first, then the static plane field is cleared,
             // then the objects are destroyed.
