@@ -16,6 +16,33 @@ internal static class Program
         // BepInEx loads a soft dependency before the plugin that names it.
         if (texts.Length == args.Length) Assembly.Load("Y4NGZUI");
 
+        HUDManager hud = BuildHud();
+        Transform canvas = hud.playerScreenTexture.canvas.transform;
+        Transform stockCard = hud.PlayerInfo.canvasGroup.transform.GetChild(0);
+        AddPlugin();
+
+        hud.planetInfoHeaderText.text = texts.Length > 0 ? texts[0] : "Orbiting: Alpha";
+        hud.planetInfoSummaryText.text = texts.Length > 1 ? texts[1] : "Weather: Clear";
+        hud.planetRiskLevelText.text = texts.Length > 2 ? texts[2] : "C";
+        string seen = null;
+        hud.planetIntroAnimator.Play("PlanetIntro", 0, 0f);
+        for (int frame = 0; frame < 180; frame++)
+        {
+            // The intro ends after two seconds; the animator reaches the end of its pass.
+            if (frame == 120) hud.planetIntroAnimator.Play("PlanetIntro", 0, 1f);
+            PlayerLoop.RunFrame(1f / 60f);
+            string view = View(canvas, stockCard);
+            if (view != seen) Console.WriteLine("t=" + Time.time.ToString("0.000") + "s " + view);
+            seen = view;
+        }
+        PlayerLoop.Quit();
+    }
+
+    // A base game HUD: a 1920 by 1080 root canvas holding the HUD container, PlayerInfo's canvas
+    // group with the stock card CinematicGraphics and its three planet texts, the player screen
+    // and the planet intro animator.
+    internal static HUDManager BuildHud()
+    {
         GameObject canvas = new GameObject("HUDCanvas", typeof(RectTransform), typeof(Canvas));
         ((RectTransform)canvas.transform).sizeDelta = new Vector2(1920f, 1080f);
         HUDManager hud = new GameObject("HUDManager").AddComponent<HUDManager>();
@@ -28,26 +55,14 @@ internal static class Program
         hud.planetRiskLevelText = Child("RiskText", stockCard, typeof(TextLabel)).GetComponent<TextLabel>();
         hud.playerScreenTexture = Child("PlayerScreen", hud.HUDContainer.transform, typeof(ScreenImage)).GetComponent<ScreenImage>();
         hud.planetIntroAnimator = Child("PlanetIntro", hud.HUDContainer.transform, typeof(Animator)).GetComponent<Animator>();
+        return hud;
+    }
 
-        // BepInEx adds each plugin class of a plugin assembly to its manager object.
+    // BepInEx adds each plugin class of a plugin assembly to its manager object.
+    internal static BaseUnityPlugin AddPlugin()
+    {
         Type plugin = Assembly.Load("ImmersivePlanetIntro").GetTypes().Single(t => t.GetCustomAttribute<BepInPlugin>() != null);
-        new GameObject("BepInEx_Manager").AddComponent(plugin);
-
-        hud.planetInfoHeaderText.text = texts.Length > 0 ? texts[0] : "Orbiting: Alpha";
-        hud.planetInfoSummaryText.text = texts.Length > 1 ? texts[1] : "Weather: Clear";
-        hud.planetRiskLevelText.text = texts.Length > 2 ? texts[2] : "C";
-        string seen = null;
-        hud.planetIntroAnimator.Play("PlanetIntro", 0, 0f);
-        for (int frame = 0; frame < 180; frame++)
-        {
-            // The intro ends after two seconds; the animator reaches the end of its pass.
-            if (frame == 120) hud.planetIntroAnimator.Play("PlanetIntro", 0, 1f);
-            PlayerLoop.RunFrame(1f / 60f);
-            string view = View(canvas.transform, stockCard);
-            if (view != seen) Console.WriteLine("t=" + Time.time.ToString("0.000") + "s " + view);
-            seen = view;
-        }
-        PlayerLoop.Quit();
+        return (BaseUnityPlugin)new GameObject("BepInEx_Manager").AddComponent(plugin);
     }
 
     private static GameObject Child(string name, Transform parent, params Type[] components)
@@ -57,7 +72,7 @@ internal static class Program
         return child;
     }
 
-    private static string View(Transform canvas, Transform stockCard)
+    internal static string View(Transform canvas, Transform stockCard)
     {
         // A player sees the product of the CanvasGroup alphas at and above the stock card.
         float alpha = 1f;
