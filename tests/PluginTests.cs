@@ -193,8 +193,8 @@ namespace ImmersivePlanetIntro.Tests
                 Hud.planetInfoHeaderText = null;
                 Hud.planetIntroAnimator = container.AddComponent<Animator>();
             }
-            RectTransform other = new GameObject("Plane", typeof(RectTransform)).GetComponent<RectTransform>();
-            if (failure == "a plane owned by someone else") PlaneField.SetValue(null, other);
+            RectTransform other = failure == "a plane owned by someone else" ? new GameObject("Plane", typeof(RectTransform)).GetComponent<RectTransform>() : null;
+            PlaneField.SetValue(null, other);
             Intro();
             Frames(114);
             Assert.Equal(1, Lines(warning));
@@ -204,7 +204,7 @@ namespace ImmersivePlanetIntro.Tests
             Hud.playerScreenTexture = screen;
             Hud.HUDContainer = container;
             Hud.PlayerInfo = playerInfo;
-            Assert.Same(failure == "a plane owned by someone else" ? other : null, PlaneField.GetValue(null));
+            Assert.Same(other, PlaneField.GetValue(null));
             PlaneField.SetValue(null, null);
             Frames(6);
             Assert.Equal(NoCard, View());

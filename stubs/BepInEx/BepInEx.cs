@@ -26,7 +26,6 @@ namespace BepInEx
     {
         public enum DependencyFlags
         {
-            HardDependency = 1,
             SoftDependency = 2
         }
 
