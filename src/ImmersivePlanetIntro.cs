@@ -356,9 +356,9 @@ namespace ImmersivePlanetIntro
         // The root canvas of the playerScreenTexture, falling back to the parent of the HUD container.
         private static Transform ResolveCanvasRoot(HUDManager hud)
         {
-            object camera = Member(hud, "playerScreenTexture");
-            object screen = camera == null ? null : Member(camera, "canvas");
-            Component rootCanvas = screen == null ? null : Member(screen, "rootCanvas") as Component;
+            object screenTexture = Member(hud, "playerScreenTexture");
+            object canvas = screenTexture == null ? null : Member(screenTexture, "canvas");
+            Component rootCanvas = canvas == null ? null : Member(canvas, "rootCanvas") as Component;
             if (rootCanvas != null) return rootCanvas.transform;
             if (hud.HUDContainer != null)
             {
@@ -409,8 +409,8 @@ namespace ImmersivePlanetIntro
 
         private static Transform TransformOf(object owner, string member)
         {
-            Component asset = Member(owner, member) as Component;
-            return asset == null ? null : asset.transform;
+            Component component = Member(owner, member) as Component;
+            return component == null ? null : component.transform;
         }
 
         // Depth-first in child order; the first match wins.
